@@ -1,0 +1,10 @@
+using System.CodeDom.Compiler;
+namespace VALSAFEN.UpdateNotifier.Properties {
+    [ GeneratedCode("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "12.0.0.0") ]
+    internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase {
+        static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings()) ));
+        public static Settings Default {
+            get { return defaultInstance; }
+        }
+    }
+}
