@@ -34,7 +34,7 @@ public sealed class UpdateChecker
 
         try
         {
-            url = DorbeVex.Common.ApplicationSettings.UrlUpdateChannel;
+            url = VALSAFENOnlineBackup.Common.ApplicationSettings.UrlUpdateChannel;
 
             //Пытаемся узнать актуальную версию с сервера.
             XElement root;

@@ -28,6 +28,16 @@ namespace VALSAFEN.UpdateNotifier {
 		private static readonly IContainer Components = new Container();
 		private static readonly UpdateChecker UpdateChecker = new UpdateChecker();
 		private static readonly Boolean TestMode = false;
+		internal const String cannotGetUrlMessage = "Cannot read the update feed at {0}: {1}";
+		internal const String downloadProgressLabel = "Download the update";
+		internal const String checkSignatureLabel = "Check the update's signature";
+		internal const String signLabel = "The update's signature is valid";
+		internal const String sigInfoLabel = "Publisher: ";
+		internal const String sigFromLabel = "Valid from: ";
+		internal const String sigToLabel = "Valid to: ";
+		internal const String sigIssuerLabel = "Issuer: ";
+		internal const String sigSubLabel = "Subject: ";
+		internal const String cannotAutoDownloadControllAgentMessage = "Cannot download and start the update from {0}: {1}";
 		[ STAThread ]
 		private static void Main() {
 			using( AppWorkingOperation operation = new AppWorkingOperation( () => log ) ) {
