@@ -4,9 +4,11 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Data.Sqlite;
+using Microsoft.Win32;
 using VALSAFEN.Client.Core.DB;
 using VALSAFEN.Operations;
 using VALSAFEN.SharedContext;
+using VALSAFEN.SharedEverywhere;
 using VALSAFEN.UpdateNotifier;
 using VALSAFENOnlineBackup.Client.Library;
 using VALSAFENOnlineBackup.Client.Library.Repositories;
@@ -64,6 +66,20 @@ public class ProgramTests {
 		thread.Start();
 		Assert.True( thread.Join( 30000 ) );
 		Assert.Equal( String.Format( UiText.UpdateAvailableMessageFormat(), "7.1.2", ApplicationSettings.ApplicationCaptionEmbedded, ApplicationSettings.Version ), text );
+	}
+	[ Fact ]
+	public void RegistryBuildTypeWinsOverTheSetting() {
+		var path = PlatformCheck.Is64BitProcess ? @"SOFTWARE\Wow6432Node\Smart Online Backup\Update Notifier" : @"SOFTWARE\Smart Online Backup\Update Notifier";
+		using( var key = Registry.LocalMachine.CreateSubKey( path ) ) {
+			key.SetValue( "BuildType", "Beta" );
+		}
+		try {
+			Assert.Equal( "Beta", Call( "GetBuildType" ) );
+		}
+		finally {
+			Registry.LocalMachine.DeleteSubKeyTree( path );
+		}
+		Assert.Equal( ApplicationSettings.BuildTypeString, Call( "GetBuildType" ) );
 	}
 	[ Fact ]
 	public void AccountsFromTheDatabaseDecideAutoUpgrade() {
