@@ -138,7 +138,7 @@ internal static class IntegrityGuard {
             key[0] = 0x01020304;
             key[2] = 0x09080706;
             key[3] = 0x0D0C0B0A;
-            int delta = -1640531528;
+            int delta = -1640531527;
             int v0 = (int)value;
             int v1 = (int)(value >> 32);
             int sum = 0;
