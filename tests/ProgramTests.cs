@@ -66,6 +66,16 @@ public class ProgramTests {
 		thread.Start();
 		Assert.True( thread.Join( 30000 ) );
 		Assert.Equal( String.Format( UiText.UpdateAvailableMessageFormat(), "7.1.2", ApplicationSettings.ApplicationCaptionEmbedded, ApplicationSettings.Version ), text );
+		// Without the tray there is no Exit item: the offer must not start a loop that nothing ends.
+		BuildSettings.TrayUIEnabled = false;
+		try {
+			var quiet = new Thread( () => Call( "OfferNotify", new UpdateInstaller( new Version( 7, 1, 2 ), "http://localhost/setup.exe" ) ) ) { IsBackground = true };
+			quiet.Start();
+			Assert.True( quiet.Join( 10000 ) );
+		}
+		finally {
+			BuildSettings.TrayUIEnabled = true;
+		}
 	}
 	[ Fact ]
 	public void RegistryBuildTypeWinsOverTheSetting() {

@@ -188,8 +188,8 @@ namespace VALSAFEN.UpdateNotifier {
 				_notifyIcon.ContextMenu = new ContextMenu( new[] {
 					new MenuItem( UiText.ExitMenuItemText(), delegate { Application.Exit(); } )
 				} );
+				Application.Run();
 			}
-			Application.Run();
 		}
 		private static String GetBuildType() {
 			var buildType = ApplicationSettings.BuildTypeString;
