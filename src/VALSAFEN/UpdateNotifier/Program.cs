@@ -100,7 +100,7 @@ namespace VALSAFEN.UpdateNotifier {
 			if( client.IsDisconnected ) client.Init();
 			var doSimlpeUpgrade = false;
 			if( !client.RunningBackups.Any() ) {
-				var temp = Path.GetTempFileName() + ".exe";
+				var temp = Path.Combine( Path.GetTempPath(), Path.GetRandomFileName() + ".exe" );
 				using( var wc = new WebClient() ) { wc.DownloadFile( context.GetDownloadUrl(), temp ); }
 				if( File.Exists( temp ) ) {
 					var startInfo = new ProcessStartInfo( temp, "auto-upgrade -run" );
