@@ -51,6 +51,7 @@ public class ProgramTests {
 	[ Fact ]
 	public void OfferShowsTheBalloonAndExitEndsTheLoop() {
 		String text = null;
+		var update = new UpdateInstaller( new Version( 7, 1, 2 ), "http://localhost/setup.exe" );
 		var thread = new Thread( () => {
 			var timer = new System.Windows.Forms.Timer { Interval = 300 };
 			timer.Tick += delegate {
@@ -60,7 +61,7 @@ public class ProgramTests {
 				icon.ContextMenu.MenuItems[ 0 ].PerformClick();
 			};
 			timer.Start();
-			Call( "OfferNotify", new UpdateInstaller( new Version( 7, 1, 2 ), "http://localhost/setup.exe" ) );
+			Call( "OfferNotify", update );
 		} );
 		thread.SetApartmentState( ApartmentState.STA );
 		thread.Start();
@@ -69,7 +70,7 @@ public class ProgramTests {
 		// Without the tray there is no Exit item: the offer must not start a loop that nothing ends.
 		BuildSettings.TrayUIEnabled = false;
 		try {
-			var quiet = new Thread( () => Call( "OfferNotify", new UpdateInstaller( new Version( 7, 1, 2 ), "http://localhost/setup.exe" ) ) ) { IsBackground = true };
+			var quiet = new Thread( () => Call( "OfferNotify", update ) ) { IsBackground = true };
 			quiet.Start();
 			Assert.True( quiet.Join( 10000 ) );
 		}
