@@ -50,8 +50,8 @@ namespace VALSAFEN.UpdateNotifier {
 				log = Context.I.LogManager.GetLog( MethodBase.GetCurrentMethod().DeclaringType );
 				operation.Publish();
 				using( var op = Context.I.Operation( name: "Initialize" ) ) {
-					var isAnyInstanceRuning = Mutex.WaitOne( TimeSpan.Zero, true );
-					if( isAnyInstanceRuning ) {
+					var isFirstInstance = Mutex.WaitOne( TimeSpan.Zero, true );
+					if( isFirstInstance ) {
 						Application.EnableVisualStyles();
 						Application.SetCompatibleTextRenderingDefault( false );
 						if( !TestMode ) {
@@ -73,16 +73,16 @@ namespace VALSAFEN.UpdateNotifier {
 		}
 		private static void CheckForNewVersion() {
 			try {
-				var regedit = UpdateChecker.CheckForUpdate( GetBuildType(), TestMode ? new Version( 1, 0 ) : ApplicationSettings.Version );
-				if( regedit != null ) {
-					log.Info( "new version exists: {0}", regedit.GetVersion() );
-					var isAutyUpgradeApp = GetIsAutoUpgradeApp();
-					if( isAutyUpgradeApp ) {
-						ProgressNotify( regedit );
+				var update = UpdateChecker.CheckForUpdate( GetBuildType(), TestMode ? new Version( 1, 0 ) : ApplicationSettings.Version );
+				if( update != null ) {
+					log.Info( "new version exists: {0}", update.GetVersion() );
+					var isAutoUpgradeApp = GetIsAutoUpgradeApp();
+					if( isAutoUpgradeApp ) {
+						ProgressNotify( update );
 					}
 					else {
 						if( !BuildSettings.HideUpdateNotifierPopup ) {
-							OfferNotify( regedit );
+							OfferNotify( update );
 						}
 					}
 				}
@@ -94,14 +94,14 @@ namespace VALSAFEN.UpdateNotifier {
 				log.Error( ex, "Failed applying VersionLoader.GetNewVersionContextOrDefault" );
 			}
 		}
-		private static void ProgressNotify( UpdateInstaller context ) {
+		private static void ProgressNotify( UpdateInstaller update ) {
 			log.Info( "Perform notification w/ Progress" );
 			if( client == null ) client = AgentServiceClient.Instance;
 			if( client.IsDisconnected ) client.Init();
-			var doSimlpeUpgrade = false;
+			var doSimpleUpgrade = false;
 			if( !client.RunningBackups.Any() ) {
 				var temp = Path.Combine( Path.GetTempPath(), Path.GetRandomFileName() + ".exe" );
-				using( var wc = new WebClient() ) { wc.DownloadFile( context.GetDownloadUrl(), temp ); }
+				using( var wc = new WebClient() ) { wc.DownloadFile( update.GetDownloadUrl(), temp ); }
 				if( File.Exists( temp ) ) {
 					var startInfo = new ProcessStartInfo( temp, "auto-upgrade -run" );
 					if( !client.RunningBackups.Any() ) {
@@ -117,7 +117,7 @@ namespace VALSAFEN.UpdateNotifier {
 					}
 					else {
 						log.Info( "Backup was started while downloading" );
-						doSimlpeUpgrade = true;
+						doSimpleUpgrade = true;
 						DeleteNonActualDownloadedInstaller( temp );
 					}
 				}
@@ -127,9 +127,9 @@ namespace VALSAFEN.UpdateNotifier {
 			}
 			else {
 				log.Info( "Backup was started while downloading" );
-				doSimlpeUpgrade = true;
+				doSimpleUpgrade = true;
 			}
-			if( doSimlpeUpgrade ) {
+			if( doSimpleUpgrade ) {
 				Thread.Sleep( 3600000 );
 				CheckForNewVersion();
 			}
