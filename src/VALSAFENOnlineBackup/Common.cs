@@ -40,7 +40,7 @@ namespace VALSAFENOnlineBackup.Common {
 		public static readonly Icon ApplicationIcon = new Icon( typeof( ImageResource ).Assembly.GetManifestResourceStream( "ApplicationIcon.ico" ) );
 	}
 	public static class SysLog {
-		public static void Error( Exception ex, String format, Object[] args ) {
+		public static void Error( Exception ex, String format, params Object[] args ) {
 			Context.I.LogManager.GetLog( typeof( SysLog ) ).Error( ex, format, args );
 		}
 	}

@@ -9,32 +9,28 @@ namespace VALSAFEN.UpdateNotifier {
     public sealed partial class DownloadProgressView : Window {
         public DownloadProgressView() {
             this.InitializeComponent();
-            try { this.Icon = DownloadProgressView.IconToSmallImageSource(ImageResource.ApplicationIcon); } catch (Exception) {
-                try { this.Icon = DownloadProgressView.IconToImageSource(ImageResource.ApplicationIcon); } catch (Exception ex2) { SysLog.Error(ex2, "Failed to convert Icon to ImageSource", new object[0]); }
+            try { this.Icon = IconToSmallImageSource(ImageResource.ApplicationIcon); } catch (Exception) {
+                try { this.Icon = IconToImageSource(ImageResource.ApplicationIcon); } catch (Exception ex) { SysLog.Error(ex, "Failed to convert Icon to ImageSource"); }
             }
         }
         public static ImageSource IconToImageSource(Icon icon) {
             MemoryStream memoryStream = new MemoryStream();
             icon.Save(memoryStream);
             memoryStream.Seek(0L, SeekOrigin.Begin);
-            ImageSource imageResource = BitmapFrame.Create(memoryStream);
-            return imageResource;
+            return BitmapFrame.Create(memoryStream);
         }
         static ImageSource IconToSmallImageSource(Icon icon) {
-            Icon icon2 = new Icon(icon, 24, 24);
-            ImageSource imageResource = ImageToImageSource(icon2.ToBitmap());
-            return imageResource;
+            return ImageToImageSource(new Icon(icon, 24, 24).ToBitmap());
         }
-        public static ImageSource ImageToImageSource(Image icon) {
+        public static ImageSource ImageToImageSource(Image image) {
             BitmapImage bitmapImage = new BitmapImage();
             bitmapImage.BeginInit();
             MemoryStream memoryStream = new MemoryStream();
-            icon.Save(memoryStream, System.Drawing.Imaging.ImageFormat.Png);
+            image.Save(memoryStream, System.Drawing.Imaging.ImageFormat.Png);
             memoryStream.Seek(0L, SeekOrigin.Begin);
             bitmapImage.StreamSource = memoryStream;
             bitmapImage.EndInit();
-            ImageSource imageResource = bitmapImage;
-            return imageResource;
+            return bitmapImage;
         }
     }
 }
