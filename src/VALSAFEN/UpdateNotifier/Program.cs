@@ -219,8 +219,7 @@ namespace VALSAFEN.UpdateNotifier {
 		}
 		private static void OnApplicationThreadException( Object sender, ThreadExceptionEventArgs e ) {
 			try {
-				Exception ex = e.Exception;
-				log.Fatal( ex, "Exited due to an unhandled exception" );
+				log.Fatal( e.Exception, "Exited due to an unhandled exception" );
 			}
 			finally {
 				Application.Exit();
